@@ -12,7 +12,7 @@ public class ShellDouble { public LinkDouble CreateShortcut(string path) { retur
 public class LinkDouble {
   readonly string path;
   public string TargetPath, WorkingDirectory, IconLocation;
-  public LinkDouble(string path) { this.path = path; var lines = File.Exists(path) ? File.ReadAllLines(path) : new string[3]; TargetPath = lines[0]; WorkingDirectory = lines[1]; IconLocation = lines[2]; }
+  public LinkDouble(string path) { this.path = path; var lines = File.ReadAllLines(path); TargetPath = lines[0]; WorkingDirectory = lines[1]; IconLocation = lines[2]; }
   public void Save() { File.WriteAllLines(path, new[] { TargetPath, WorkingDirectory, IconLocation }); }
 }
 
@@ -40,12 +40,12 @@ public class SetupTests : IDisposable {
 
   [Fact]
   public void VerifyInstallRefusesAnArchiveOfTheRightSizeAndContentButAnotherHash() {
-    string root = Temp(), archive = Path.Combine(Temp(), "app.zip");
+    string root = Temp(), archive = Path.Combine(Temp(), "app.zip"); long size = Const<long>("ArchiveBytes");
     // A zip of just the app, then the same zip again behind a sparse gap that makes it exactly ArchiveBytes long.
     Action<Stream> write = stream => { using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true)) using (var writer = new StreamWriter(zip.CreateEntry(Exe).Open())) writer.Write("app"); };
     var probe = new MemoryStream(); write(probe);
-    using (var file = File.Create(archive)) { file.Position = Const<long>("ArchiveBytes") - probe.Length; write(file); }
-    Assert.Equal(Const<long>("ArchiveBytes"), new FileInfo(archive).Length);
+    using (var file = File.Create(archive)) { file.Position = size - probe.Length; write(file); }
+    Assert.Equal(size, new FileInfo(archive).Length);
     var setup = Start("mono", $"\"{SetupExe}\" --verify-install \"{root}\" \"{archive}\"");
     Assert.True(setup.WaitForExit(120000));
     Assert.Equal(1, setup.ExitCode);
