@@ -19,7 +19,7 @@ static class Setup {
     // Verify mode installs into the given root with no progress output, optionally from a local
     // archive. It exits 0 on success and 1 on any failure. Other arguments exit 2.
     if ((args.Length == 2 || args.Length == 3) && args[0] == "--verify-install") {
-      try { Install(Path.GetFullPath(args[1]), break_ => {}, args.Length == 3 ? Path.GetFullPath(args[2]) : null); return 0; }
+      try { Install(Path.GetFullPath(args[1]), _ => { }, args.Length == 3 ? Path.GetFullPath(args[2]) : null); return 0; }
       catch { return 1; }
     }
     if (args.Length > 0) return 2;
