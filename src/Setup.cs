@@ -42,7 +42,7 @@ static class Setup {
         // Install runs off the UI thread, and Progress posts status text back to it. Shortcuts are
         // updated afterwards on the STA UI thread, where the COM shell object is created.
         string exe = await Task.Run(() => Install(root, reporter.Report)); UpdateShortcuts(root, exe);
-        var start = new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false }; Process.Start(start);
+        Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
         // The flag must be cleared before Close, or FormClosing cancels it.
         installing = false; window.Close();
       } catch (Exception exception) {
