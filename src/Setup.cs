@@ -138,7 +138,7 @@ static class Setup {
   }
   // Taskbar and desktop shortcuts can survive folder upgrades without being regenerated. Retarget only verified Minovo shortcuts.
   static void UpdateShortcuts(string root, string exe) {
-    Type type = Type.GetTypeFromProgID("WScript.Shell", true); dynamic shell = Activator.CreateInstance(type);
+    dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true));
     string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
     // The Start menu shortcut is always written. Existing shortcuts in the listed folders are
     // rewritten only if they point at a recognised copy.
