@@ -74,8 +74,7 @@ static class Setup {
         if (!Directory.Exists(target)) throw;
         // Only these four files are compared. Any other content already in the target folder is
         // accepted as it is.
-        var files = new[] { Exe, @"resources\app\mpass-main.cjs", @"resources\app\app-config.json", @"resources\app\package.json" };
-        foreach (string file in files) {
+        foreach (string file in new[] { Exe, @"resources\app\mpass-main.cjs", @"resources\app\app-config.json", @"resources\app\package.json" }) {
           string existing = Path.Combine(target, file), packaged = Path.Combine(stage, file);
           if (!File.Exists(existing) || Hash(existing) != Hash(packaged)) throw new IOException("Samalla versionumerolla on jo eri asennus.");
         }
